@@ -12,6 +12,7 @@ using time.track.logic;
 using time.track.logic.Dtos;
 using time.track.resources.Resources.Localization;
 using time.track.utils;
+using time.track.utils.Shared;
 using time.track.utils.ReportViewModel;
 
 namespace time.track_portal.ImportExport

@@ -14,7 +14,7 @@ using System.IO;
 using System.Linq;
 using System.Web.UI;
 using time.track.logic.Dtos;
-using time.track.resources.Resources;
+using Resources = time.track.resources.Resources;
 using time.track.utils.Shared;
 
 namespace time.track_portal.ImportExport
@@ -208,13 +208,13 @@ namespace time.track_portal.ImportExport
                             employeeIds: employee_idlist,
                             startDate: finalstartdate,
                             endDate: finalendtdate,
-                            includePunches: false,
-                            includeExtraHours: false,
-                            includeAbsences: true,
-                            includeDetailedData: true,
-                            includeBalances: false,
-                            includeArchived: false,
-                            includePresenceZero: false);
+                            onlyApproved: false,
+                            withoutFingerprints: false,
+                            onlyMarkingsApproved: true,
+                            onlyHoursApproved: true,
+                            withoutPresence: false,
+                            withAbsenceOrPresence: false,
+                            withoutPresenceOrderByEmployee: false);
 
                         // Per-employee threshold in the same units as Quantity; when positive it
                         // is subtracted from each entry instead of acting as a simple filter.

@@ -8,6 +8,7 @@ using System.Text;
 using ClosedXML.Excel;
 using time.track.logic.Dtos;
 using time.track.utils;
+using time.track.utils.Shared;
 using time.track.utils.ReportViewModel;
 
 namespace time.track.logic
