@@ -17,23 +17,26 @@ namespace time.track_portal
         public ASPxTreeList TreeDeps;
         public ASPxDropDownEdit DdNodes;
 
+        /// <summary>
+        /// The tree is built on every request, before the posted check boxes are read, so the
+        /// checked nodes are known on postback.
+        /// </summary>
+        protected void Page_Init(object sender, EventArgs e)
+        {
+            var employees = ((BasePageExtended)Page).EmployeeDetails.EmployeeList;
+            foreach (var department in employees.GroupBy(x => x.DepartmentName ?? string.Empty))
+            {
+                var node = new TreeNode(department.Key, string.Empty) { SelectAction = TreeNodeSelectAction.None };
+                foreach (var employee in department)
+                    node.ChildNodes.Add(new TreeNode(employee.Name, employee.IdEmployees.ToString()) { SelectAction = TreeNodeSelectAction.None });
+                TreeDeps.Nodes.Add(node);
+            }
+        }
+
         protected void Page_Load(object sender, EventArgs e)
         {
-            if (!IsPostBack)
-            {
-                var employees = ((BasePageExtended)Page).EmployeeDetails.EmployeeList;
-                foreach (var department in employees.GroupBy(x => x.DepartmentName ?? string.Empty))
-                {
-                    var node = new TreeNode(department.Key, string.Empty) { SelectAction = TreeNodeSelectAction.None };
-                    foreach (var employee in department)
-                        node.ChildNodes.Add(new TreeNode(employee.Name, employee.IdEmployees.ToString()) { SelectAction = TreeNodeSelectAction.None });
-                    TreeDeps.Nodes.Add(node);
-                }
-            }
-            else
-            {
+            if (IsPostBack)
                 DdNodes.Text = string.Join(", ", SelectedEmployeeNodes().Select(x => x.Text));
-            }
         }
 
         public List<EmployeeReportDto> GetSelectedNodesReport() =>

@@ -84,25 +84,22 @@ namespace time.track.logic
     public class AuxiliarTables
     {
         private readonly Lazy<List<EmployeeDto>> _employees;
-        private readonly Lazy<List<TypeExtraHoursDto>> _typeExtraHours;
         private readonly Lazy<List<DepartmentDto>> _departments;
 
         public AuxiliarTables(Database database)
         {
             _employees = new Lazy<List<EmployeeDto>>(() => database.Query("SELECT * FROM employee ORDER BY number, id_employees", Database.MapEmployee));
-            _typeExtraHours = new Lazy<List<TypeExtraHoursDto>>(() =>
+            // Read now, so that SharedUtils knows the types exported without approval before any
+            // page asks it.
+            TypeExtraHours = database.Query("SELECT * FROM type_extra_hours ORDER BY code", r => new TypeExtraHoursDto
             {
-                var types = database.Query("SELECT * FROM type_extra_hours ORDER BY code", r => new TypeExtraHoursDto
-                {
-                    IdTypeExtraHours = (Guid)r["id_type_extra_hours"],
-                    Code = (string)r["code"],
-                    Description = (string)r["description"],
-                    Factor = (decimal)r["factor"],
-                    IgnoreApproved = (bool)r["ignore_approved"]
-                });
-                SharedUtils.SetTypesExtraHoursToIgnoreApproved(types.Where(x => x.IgnoreApproved).Select(x => x.IdTypeExtraHours));
-                return types;
+                IdTypeExtraHours = (Guid)r["id_type_extra_hours"],
+                Code = (string)r["code"],
+                Description = (string)r["description"],
+                Factor = (decimal)r["factor"],
+                IgnoreApproved = (bool)r["ignore_approved"]
             });
+            SharedUtils.SetTypesExtraHoursToIgnoreApproved(TypeExtraHours.Where(x => x.IgnoreApproved).Select(x => x.IdTypeExtraHours));
             _departments = new Lazy<List<DepartmentDto>>(() => database.Query("SELECT * FROM department ORDER BY name, id_department", r => new DepartmentDto
             {
                 IdDepartment = (Guid)r["id_department"],
@@ -112,7 +109,7 @@ namespace time.track.logic
         }
 
         public List<EmployeeDto> Employees => _employees.Value;
-        public List<TypeExtraHoursDto> TypeExtraHours => _typeExtraHours.Value;
+        public List<TypeExtraHoursDto> TypeExtraHours { get; }
         public List<DepartmentDto> Departments => _departments.Value;
     }
 
