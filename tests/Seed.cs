@@ -18,7 +18,7 @@ namespace timetrack.tests
             Db.Insert("users", new { id_users = User, login = "admin" });
             Db.Insert("department", new { id_department = Department, code = "PRD", name = "Production" });
             Db.Insert("employee", new { id_employees = Ana, rh_employee_number = "42", number = 1, name = "Ana Silva", notes = "7", id_department = Department, company_number = "C1", company_name = "Acme" });
-            Db.Insert("employee", new { id_employees = Rui, rh_employee_number = " ", number = 7, name = "Rui Costa", notes = "7", id_department = Department, company_number = "C1", company_name = "Acme" });
+            Db.Insert("employee", new { id_employees = Rui, rh_employee_number = " ", number = 7, name = "Rui Costa", notes = "7", id_department = Department, company_number = "C1", company_name = "Acme", min_extra_hours_to_export = 1 });
             Db.Insert("type_extra_hours", new { id_type_extra_hours = Overtime, code = "HE1", description = "Overtime", factor = 1.5m });
             Db.Insert("absence_reason", new { id_reasons = Sick, code = "F01", name = "Sick", abbreviation = "SK", description = "Sick leave" });
             Db.Insert("absence_reason", new { id_reasons = Training, code = "F09", name = "Training", abbreviation = "TR", description = "Training", exported_in_days = true });

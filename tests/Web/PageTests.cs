@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using Xunit;
 
@@ -70,13 +71,22 @@ namespace timetrack.tests.Web
         [Fact]
         public void DynamicExportGroupChangeReloadsTypesAndClearsPreview()
         {
-            Seed.Fields(Seed.Model(10, Seed.Group(1, "Alpha"), "absences"), "code");
+            var alpha = Seed.Group(1, "Alpha");
+            Seed.Model(10, alpha, "absences");
+            Seed.Model(11, alpha, "extra_hours");
             var wintouch = Seed.Group(2, "Wintouch");
             Seed.Model(20, wintouch, "extra_hours");
-            Seed.Absence(40, Seed.Ana, Seed.Sick, Seed.Day.AddHours(9), 2, 0);
+            foreach (var (id, employee) in new[] { (40, Seed.Ana), (41, Seed.Rui) })
+            {
+                Seed.Absence(id, employee, Seed.Sick, Seed.Day.AddHours(9), 2, 0);
+                Seed.ExtraHour(id, employee, Seed.Day.AddHours(18), 3m);
+                Seed.WorkResume(id, employee, Seed.Day);
+            }
 
-            var page = Consult(Dynamic, "Ana Silva");
-            Assert.Contains("<td>F01</td>", page.Html);
+            // Each employee's rows come together: Ana's absence and extra hours, then Rui's.
+            var page = Consult(Dynamic, "Production");
+            Assert.Equal(new[] { "absences", "extra_hours", "absences", "extra_hours" },
+                Regex.Matches(page.Html, "<td>(absences|extra_hours)</td>").Cast<Match>().Select(m => m.Groups[1].Value));
 
             page.Change("ASPxComboBoxModel", wintouch.ToString());
             Assert.Equal(new[] { ("extra_hours", true) }, page.Options("listBoxTypes"));
