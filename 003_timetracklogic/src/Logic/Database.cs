@@ -19,35 +19,32 @@ namespace time.track.logic
             _connectionString = connectionString;
         }
 
-        internal List<T> Query<T>(string sql, Func<IDataRecord, T> map, params (string name, object value)[] parameters)
+        private T Run<T>(string sql, (string name, object value)[] parameters, Func<NpgsqlCommand, T> run)
         {
-            var result = new List<T>();
             using (var connection = new NpgsqlConnection(_connectionString))
             using (var command = new NpgsqlCommand(sql, connection))
             {
                 foreach (var (name, value) in parameters)
                     command.Parameters.AddWithValue(name, value ?? DBNull.Value);
                 connection.Open();
+                return run(command);
+            }
+        }
+
+        internal List<T> Query<T>(string sql, Func<IDataRecord, T> map, params (string name, object value)[] parameters) =>
+            Run(sql, parameters, command =>
+            {
+                var result = new List<T>();
                 using (var reader = command.ExecuteReader())
                 {
                     while (reader.Read())
                         result.Add(map(reader));
                 }
-            }
-            return result;
-        }
+                return result;
+            });
 
-        internal int Execute(string sql, params (string name, object value)[] parameters)
-        {
-            using (var connection = new NpgsqlConnection(_connectionString))
-            using (var command = new NpgsqlCommand(sql, connection))
-            {
-                foreach (var (name, value) in parameters)
-                    command.Parameters.AddWithValue(name, value ?? DBNull.Value);
-                connection.Open();
-                return command.ExecuteNonQuery();
-            }
-        }
+        internal int Execute(string sql, params (string name, object value)[] parameters) =>
+            Run(sql, parameters, command => command.ExecuteNonQuery());
 
         private static string Text(IDataRecord r, string column) => r[column] as string;
         private static int? Int(IDataRecord r, string column) => r[column] is DBNull ? (int?)null : Convert.ToInt32(r[column]);
