@@ -35,6 +35,5 @@ namespace time.track.resources.Resources.Localization
         public static string ModuleNotLicensed => Get(nameof(ModuleNotLicensed));
         public static string UserNotSignedIn => Get(nameof(UserNotSignedIn));
         public static string NoDataToDisplay => Get(nameof(NoDataToDisplay));
-        public static string ViewPage => Get(nameof(ViewPage));
     }
 }
