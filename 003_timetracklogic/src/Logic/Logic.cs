@@ -24,7 +24,7 @@ namespace time.track.logic
             AuxiliarTables = new AuxiliarTables(Database);
             Core = new Core(Database, AuxiliarTables);
             Parameters = new Parameters(Database);
-            EmployeeDetails = new EmployeeDetails(Database, userLogin);
+            EmployeeDetails = new EmployeeDetails(Database, AuxiliarTables, userLogin);
         }
     }
 
@@ -134,27 +134,25 @@ namespace time.track.logic
     {
         private readonly Lazy<List<EmployeeAggregateDto>> _employeeList;
 
-        public EmployeeDetails(Database database, string userLogin)
+        public EmployeeDetails(Database database, AuxiliarTables auxiliarTables, string userLogin)
         {
             User = database.Query("SELECT id_users FROM users WHERE login = @login", r => new UserDto { IdUsers = (Guid)r["id_users"] },
                 ("login", userLogin ?? string.Empty)).FirstOrDefault();
-            _employeeList = new Lazy<List<EmployeeAggregateDto>>(() => database.Query(
-                @"SELECT e.*, d.code AS department_code, d.name AS department_name
-                  FROM employee e LEFT JOIN department d ON d.id_department = e.id_department ORDER BY e.number, e.id_employees",
-                r =>
+            // Built from the employees and departments already read with the auxiliary tables.
+            _employeeList = new Lazy<List<EmployeeAggregateDto>>(() => auxiliarTables.Employees.Select(employee =>
+            {
+                var department = auxiliarTables.Departments.FirstOrDefault(x => x.IdDepartment == employee.IdDepartment) ?? new DepartmentDto();
+                return new EmployeeAggregateDto
                 {
-                    var employee = Database.MapEmployee(r);
-                    return new EmployeeAggregateDto
-                    {
-                        IdEmployees = employee.IdEmployees,
-                        RhEmployeeNumber = employee.RhEmployeeNumber,
-                        Number = employee.Number,
-                        Name = employee.Name,
-                        DepartmentName = r["department_name"] as string,
-                        Department = new DepartmentDto { IdDepartment = employee.IdDepartment ?? Guid.Empty, Code = r["department_code"] as string, Name = r["department_name"] as string },
-                        Employee = employee
-                    };
-                }));
+                    IdEmployees = employee.IdEmployees,
+                    RhEmployeeNumber = employee.RhEmployeeNumber,
+                    Number = employee.Number,
+                    Name = employee.Name,
+                    DepartmentName = department.Name,
+                    Department = department,
+                    Employee = employee
+                };
+            }).ToList());
         }
 
         public UserDto User { get; }
