@@ -14,13 +14,15 @@ namespace timetrack.tests
 
         public static Guid Id(int n) => new Guid($"00000000-0000-0000-0000-{n:D12}");
 
-        public static long Scalar(string sql)
+        public static long Scalar(string sql, params (string name, object value)[] parameters)
         {
             using (var connection = new NpgsqlConnection(ConnectionString))
             using (var command = new NpgsqlCommand(sql, connection))
             {
+                foreach (var (name, value) in parameters)
+                    command.Parameters.AddWithValue(name, value ?? DBNull.Value);
                 connection.Open();
-                return Convert.ToInt64(command.ExecuteScalar());
+                return Convert.ToInt64(command.ExecuteScalar() ?? 0);
             }
         }
 
@@ -34,14 +36,7 @@ namespace timetrack.tests
             var properties = row.GetType().GetProperties();
             var sql = $"INSERT INTO {table} ({string.Join(", ", properties.Select(p => p.Name))}) " +
                       $"VALUES ({string.Join(", ", properties.Select(p => "@" + p.Name))})";
-            using (var connection = new NpgsqlConnection(ConnectionString))
-            using (var command = new NpgsqlCommand(sql, connection))
-            {
-                foreach (var p in properties)
-                    command.Parameters.AddWithValue(p.Name, p.GetValue(row) ?? DBNull.Value);
-                connection.Open();
-                command.ExecuteNonQuery();
-            }
+            Scalar(sql, properties.Select(p => (p.Name, p.GetValue(row))).ToArray());
         }
     }
 }
