@@ -299,22 +299,23 @@ namespace time.track_portal.ImportExport
                                 string quantity = "";
 
                                 // Absence time is rounded up to half hours: 1 to 30 minutes gives
-                                // ",5" and 31 to 59 gives the next whole hour. For example, 2h10
-                                // becomes "2,5", 2h45 becomes "3,0" and 2h00 becomes "2,0".
+                                // ",50" and 31 to 59 gives the next whole hour. For example, 2h10
+                                // becomes "2,50", 2h45 becomes "3,00" and 2h00 becomes "2,00". Two
+                                // decimals, as for overtime, so the file's quantity reads the same.
                                 if (absenceTimeSpan.Minutes != 0)
                                 {
                                     if (absenceTimeSpan.Minutes > 30)
                                     {
-                                        quantity = (absenceTimeSpan.Hours + 1) + ",0";
+                                        quantity = (absenceTimeSpan.Hours + 1) + ",00";
                                     }
                                     else
                                     {
-                                        quantity = absenceTimeSpan.Hours + ",5";
+                                        quantity = absenceTimeSpan.Hours + ",50";
                                     }
                                 }
                                 else
                                 {
-                                    quantity = absenceTimeSpan.Hours + ",0";
+                                    quantity = absenceTimeSpan.Hours + ",00";
                                 }
 
                                 _finalresult2.Rows.Add();

@@ -170,7 +170,7 @@ namespace timetrack.tests.Web
             Assert.Equal(new[]
             {
                 "007 00000000042 Ana Silva            2026-03-02 02 0000000250 0001500000 HE1 PRD                      ",
-                "007 00000000042 Ana Silva            2026-03-02 01 0000000025 0000000000 F01 PRD                      "
+                "007 00000000042 Ana Silva            2026-03-02 01 0000000250 0000000000 F01 PRD                      "
             }, FileLines(page));
             Assert.Equal(2, Db.Scalar("SELECT count(*) FROM system_audit WHERE id_action = '4a6e396f-1d89-4f5d-b315-097aa408b859' AND origin = 'Portal'"));
             Assert.Equal(Day, page.Get(Phc).Value("ASPxDateEdit1"));
