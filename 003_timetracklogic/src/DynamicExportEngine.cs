@@ -433,9 +433,10 @@ namespace time.track.logic
             if (operationalTrim)
                 result = result.Trim();
 
-            // Applies only when the text parses as a TimeSpan. The result is re-emitted in "c"
-            // form, such as "01:30:00", so later duration or number formats still parse it.
-            if (roundHalfHour &&
+            // Applies only when the text holds ':' and parses as a TimeSpan (a plain number such
+            // as "2" would parse as days). The result is re-emitted in "c" form, such as
+            // "01:30:00", so later duration or number formats still parse it.
+            if (roundHalfHour && result.IndexOf(':') >= 0 &&
                 TimeSpan.TryParse(result, CultureInfo.InvariantCulture, out var ts))
             {
                 result = RoundToHalfHour(ts).ToString("c", CultureInfo.InvariantCulture);
@@ -564,9 +565,9 @@ namespace time.track.logic
                 return false;
 
             decimal num;
-            // TimeSpan text is tried before plain numbers and converted to decimal hours:
-            // "1.02:00:00" (the "c" form of 26 hours) becomes 26.
-            if (TimeSpan.TryParse(value.Trim(), CultureInfo.InvariantCulture, out var ts))
+            // TimeSpan text (holding ':') is tried before plain numbers and converted to decimal
+            // hours: "1.02:00:00" (the "c" form of 26 hours) becomes 26, while "1" stays 1.
+            if (value.IndexOf(':') >= 0 && TimeSpan.TryParse(value.Trim(), CultureInfo.InvariantCulture, out var ts))
             {
                 num = (decimal)ts.TotalHours;
             }
@@ -627,7 +628,8 @@ namespace time.track.logic
 
             int totalMinutes;
 
-            if (TimeSpan.TryParse(value.Trim(), CultureInfo.InvariantCulture, out var ts))
+            // Only text holding ':' is read as a TimeSpan; a plain "2" is 2 hours, not 2 days.
+            if (value.IndexOf(':') >= 0 && TimeSpan.TryParse(value.Trim(), CultureInfo.InvariantCulture, out var ts))
             {
                 // Round to nearest minute
                 totalMinutes = (int)Math.Round(ts.TotalMinutes, MidpointRounding.AwayFromZero);
@@ -665,10 +667,12 @@ namespace time.track.logic
             var outmm = ts.Hours.ToString("00", CultureInfo.InvariantCulture);
             var outMM = mm.ToString("00", CultureInfo.InvariantCulture);
 
+            // The total is rounded to the minute, so "ss" is always "00": "HH:mm:ss" gives "01:10:00".
             outFmt = outFmt
                 .Replace("HH", outHH)
                 .Replace("hh", outmm)
-                .Replace("mm", outMM);
+                .Replace("mm", outMM)
+                .Replace("ss", "00");
 
             formatted = outFmt;
             return true;

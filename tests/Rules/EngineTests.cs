@@ -43,14 +43,14 @@ namespace timetrack.tests.Rules
         {
             var model = Seed.Model(10, _group, "absences");
             Db.Insert("export_model", new { id = Db.Id(11), id_export_model_group = _group, entity_type = "x", delimiter = ";", decimal_separator = "," });
-            Seed.Fields(model, "name=quote:always", "quantity=round:0.5|HH:mm", "hours=HH'h'", "total=minutes", "long=HH:mm", "date=dd/MM/yyyy", "text=quote:auto");
-            Seed.Fields(Db.Id(11), "quantity=compact|0.00", "plain=0.0");
+            Seed.Fields(model, "name=quote:always", "quantity=round:0.5|HH:mm", "hours=HH'h'", "total=minutes", "long=HH:mm", "date=dd/MM/yyyy", "text=quote:auto", "count=HH:mm:ss");
+            Seed.Fields(Db.Id(11), "quantity=compact|0.00", "plain=0.0", "days=0.00");
 
             var lines = WriteTxt(
-                (model, Values("name=Ana", "quantity=01:10:00", "hours=08:00:00", "total=1,75", "long=1.02:30:00", "date=2026-03-02", "text=a;\"b\"")),
-                (Db.Id(11), Values("quantity=1.02:30:00", "plain=2.25")));
+                (model, Values("name=Ana", "quantity=01:10:00", "hours=08:00:00", "total=1,75", "long=1.02:30:00", "date=2026-03-02", "text=a;\"b\"", "count=2")),
+                (Db.Id(11), Values("quantity=1.02:30:00", "plain=2.25", "days=1")));
 
-            Assert.Equal(new[] { "\"Ana\";01:30;08h;105;26:30;02/03/2026;\"a;\"\"b\"\"\"", "2650;2,3" }, lines);
+            Assert.Equal(new[] { "\"Ana\";01:30;08h;105;26:30;02/03/2026;\"a;\"\"b\"\"\";02:00:00", "2650;2,3;1,00" }, lines);
         }
 
         [Fact]
