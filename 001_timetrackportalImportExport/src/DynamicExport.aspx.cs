@@ -422,16 +422,20 @@ namespace time.track_portal.ImportExport
                 }
 
                 FileInfo fileInfo = new FileInfo(fileByDate);
-                // The download window opens only when the generator actually created the file.
+                // The download window and the success alert come only when the generator actually
+                // created the file.
                 if (fileInfo.Exists)
                 {
                     string fileUrl = $"{TimeTrackLogic.DownloadsUrl}{fileInfo.Name}";
 
                     ScriptManager.RegisterStartupScript(this, GetType(), "OpenWindow",
                         $"window.open('{fileUrl}','_blank');", true);
+                    ShowAlertBox(Resx.FileCreatedSuccess, "Success");
                 }
-
-                ShowAlertBox(Resx.FileCreatedSuccess, "Success");
+                else
+                {
+                    ShowAlertBox(Resx.ErrorCreatingFile, "Error");
+                }
             }
             catch (Exception ex)
             {

@@ -203,7 +203,8 @@ namespace time.track_portal.ImportExport
                     if (al_extrahour != null && al_extrahour.Count > 0)
                     {
                         // Day summaries are read only when overtime exists; an overtime entry is
-                        // exported only if some summary falls on the same calendar day.
+                        // exported only if some summary falls on the same calendar day, unless its
+                        // type ignores approval.
                         List<WorkResumeAggregateDto> dayresumes = Database.GetWorkResumeAggregate(
                             employeeIds: employee_idlist,
                             startDate: finalstartdate,
@@ -226,8 +227,6 @@ namespace time.track_portal.ImportExport
 
                             var dr = dayresumes.FirstOrDefault(wr => wr.WorkResume.Date.Date >= dtdate.Date
                                     && wr.WorkResume.Date <= dtdate.GetEndDay());
-
-                            if (dr is null) continue;
 
                             if (!SharedUtils.IsTypeExtraHoursToIgnoreApproved(extraHour.IdTypeExtraHours) && dr is null)
                             {
