@@ -6,7 +6,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-SITE="$PWD/001_timetrackportalImportExport/site"
+SITE="$PWD/timetrackportal/site"
 PORT="${PORT:-8080}"
 
 as_postgres() { runuser -u postgres -- "$@"; }
@@ -20,7 +20,7 @@ database() {
         as_postgres psql -qc "CREATE ROLE timetrack LOGIN PASSWORD 'timetrack'"
     as_postgres psql -tAc "SELECT 1 FROM pg_database WHERE datname = 'timetrack'" | grep -q 1 ||
         as_postgres createdb -O timetrack timetrack
-    PGPASSWORD=timetrack PGOPTIONS="-c client_min_messages=warning" psql -q -h localhost -U timetrack -d timetrack -f 003_timetracklogic/schema.sql
+    PGPASSWORD=timetrack PGOPTIONS="-c client_min_messages=warning" psql -q -h localhost -U timetrack -d timetrack -f timetracklogic/schema.sql
 }
 
 build() { dotnet build timetrack.slnx -nologo -v quiet; }

@@ -34,8 +34,8 @@ namespace timetrack.tests.Web
             get
             {
                 var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-                while (!Directory.Exists(Path.Combine(dir.FullName, "001_timetrackportalImportExport"))) dir = dir.Parent;
-                return Path.Combine(dir.FullName, "001_timetrackportalImportExport", "site");
+                while (!Directory.Exists(Path.Combine(dir.FullName, "timetrackportal"))) dir = dir.Parent;
+                return Path.Combine(dir.FullName, "timetrackportal", "site");
             }
         }
 
