@@ -2,7 +2,7 @@
  * Lets users collect overtime and absence records for chosen employees over a date range, review
  * them in a grid, and export them as a semicolon-separated text file or a grouped spreadsheet.
  * ButtonImport_Click stores the dates as shared filters, clears the page's _finalresult3 table and
- * fills it through loadData, which calls doSomething once per selected employee. The two export
+ * fills it through loadData, which calls AddEmployeeRows once per selected employee. The two export
  * handlers only read _finalresult3, so Consult must run first. On any later request the table, if
  * still set, is rebound to the grid so both exports and paging see the same rows.
  */
@@ -41,7 +41,7 @@ namespace time.track_portal.ImportExport
         protected DevExpress.Web.ASPxLabel ASPxLabel3;
         /// <summary>
         /// Export type: value "0" means both overtime and absences, "1" overtime only and "2"
-        /// absences only, read as text in doSomething and as an integer in BuildConfFile1.
+        /// absences only, read as text in AddEmployeeRows and as an integer in BuildExportFile.
         /// </summary>
         protected DevExpress.Web.ASPxRadioButtonList ASPxRadioButtonList1;
         /// <summary>
@@ -50,7 +50,7 @@ namespace time.track_portal.ImportExport
         /// </summary>
         protected DevExpress.Web.ASPxCheckBox ASPxCheckBoxRound;
         /// <summary>
-        /// Grid bound to _finalresult3; BuildConfFile1 reads the Duracao column back from its
+        /// Grid bound to _finalresult3; BuildExportFile reads the Duracao column back from its
         /// DataSource.
         /// </summary>
         protected DevExpress.Web.ASPxGridView ASPxGridView1;
@@ -92,7 +92,6 @@ namespace time.track_portal.ImportExport
             UpdateBreadcrumbText(Resources.Localization.Resx.ImportExport, "Eticadata");
             SetActiveMenuItems("ParentImportExport", "Eticadata");
 
-            // Usar helper do BasePageExtended
             ConfigureGridResources(ASPxGridView1);
 
             ASPxLabel3.Text = Resources.Localization.Resx.ExportType + ":";
@@ -157,7 +156,7 @@ namespace time.track_portal.ImportExport
 
             foreach (EmployeeReportDto emp in empselected)
             {
-                doSomething(emp.IdEmployees.ToString());
+                AddEmployeeRows(emp.IdEmployees.ToString());
             }
         }
 
@@ -166,7 +165,7 @@ namespace time.track_portal.ImportExport
         /// the export type. Each section has its own try, so a failure in one is logged and the
         /// other still runs.
         /// </summary>
-        private void doSomething(string idEmployee)
+        private void AddEmployeeRows(string idEmployee)
         {
             Guid employee = Guid.Parse(idEmployee);
 
@@ -183,7 +182,7 @@ namespace time.track_portal.ImportExport
             // The range runs from midnight of the start date to the end date passed through
             // GetEndDay; the same bounds are used for every query below.
             DateTime finalstartdate = ASPxDateEdit1.Date.Date;
-            DateTime finalendtdate = ASPxDateEdit2.Date.GetEndDay();
+            DateTime finalenddate = ASPxDateEdit2.Date.GetEndDay();
             bool inExtraHours = false;
 
             // ADITAMENTOS           
@@ -198,7 +197,7 @@ namespace time.track_portal.ImportExport
                 if (ASPxRadioButtonList1.Value.ToString().CompareTo("1") == 0 || inExtraHours)
                 {
                     List<ExtraHourDto> al_extrahour = Database.GetExtraHoursListDto(employee_idlist, finalstartdate,
-                        finalendtdate);
+                        finalenddate);
 
                     if (al_extrahour != null && al_extrahour.Count > 0)
                     {
@@ -208,7 +207,7 @@ namespace time.track_portal.ImportExport
                         List<WorkResumeAggregateDto> dayresumes = Database.GetWorkResumeAggregate(
                             employeeIds: employee_idlist,
                             startDate: finalstartdate,
-                            endDate: finalendtdate,
+                            endDate: finalenddate,
                             onlyApproved: false,
                             withoutFingerprints: false,
                             onlyMarkingsApproved: true,
@@ -313,9 +312,9 @@ namespace time.track_portal.ImportExport
                 {
                     // Schedules are fetched with one extra day on each side of the range and used
                     // only to turn absences exported in days into fractions of a day.
-                    Dictionary<DateTime, ScheduleDto> schedules = this.Core.GetSchedulesDictionary(Guid.Parse(idEmployee), ASPxDateEdit1.Date.Date.AddDays(-1), ASPxDateEdit2.Date.AddDays(1).GetEndDay(), useCache: false);
+                    Dictionary<DateTime, ScheduleDto> schedules = this.Core.GetSchedulesDictionary(employee, ASPxDateEdit1.Date.Date.AddDays(-1), ASPxDateEdit2.Date.AddDays(1).GetEndDay(), useCache: false);
 
-                    var al_reasons = Database.GetAbsencesWithReasonListDto(employee_idlist, finalstartdate, finalendtdate, null, integratedInExtHrs: 0, 1, true);
+                    var al_reasons = Database.GetAbsencesWithReasonListDto(employee_idlist, finalstartdate, finalenddate, null, integratedInExtHrs: 0, 1, true);
 
                     if (al_reasons != null)
                     {
@@ -350,9 +349,9 @@ namespace time.track_portal.ImportExport
 
                                 if (schedules.ContainsKey(abStart.Date) && schedules[abStart.Date].EmployeeHasSchedule)
                                 {
-                                    DateTime dtworkheours = schedules[abStart.Date].MinWorkHours;
+                                    DateTime dtworkhours = schedules[abStart.Date].MinWorkHours;
 
-                                    if (dtworkheours.Hour == ts1.Hours && dtworkheours.Minute == ts1.Minutes)
+                                    if (dtworkhours.Hour == ts1.Hours && dtworkhours.Minute == ts1.Minutes)
                                     {
                                         duration = "1.0";
                                     }
@@ -361,7 +360,7 @@ namespace time.track_portal.ImportExport
                                         // Example: 4 h absent against an 8 h minimum gives 0.5,
                                         // which "{0:.0}" writes as ".5" with no leading zero;
                                         // commas are turned into dots for the file.
-                                        TimeSpan workhours = new TimeSpan(dtworkheours.Hour, dtworkheours.Minute, 0);
+                                        TimeSpan workhours = new TimeSpan(dtworkhours.Hour, dtworkhours.Minute, 0);
 
                                         double result = ts1.TotalHours / workhours.TotalHours;
 
@@ -426,7 +425,7 @@ namespace time.track_portal.ImportExport
                 return;
             }
 
-            BuildConfFile1();
+            BuildExportFile();
         }
 
         /// <summary>
@@ -434,7 +433,7 @@ namespace time.track_portal.ImportExport
         /// file's download URL in a new browser window. The outer try covers building the name and
         /// creating the file; the inner one covers writing the lines.
         /// </summary>
-        private void BuildConfFile1()
+        private void BuildExportFile()
         {
             try
             {
@@ -460,26 +459,26 @@ namespace time.track_portal.ImportExport
 
                 try
                 {
-                    string line, buff;
-                    string certao;
-                    string txce02;
+                    string line;
+                    string number;
+                    string duration;
                     // The grid's DataSource is the same _finalresult3 table bound on load or
                     // Consult, so index i refers to the same row in both tables.
-                    DataTable al_txce02s = (DataTable)ASPxGridView1.DataSource;
+                    DataTable gridTable = (DataTable)ASPxGridView1.DataSource;
 
                     for (int i = 0; i < _finalresult3.Rows.Count; i++)
                     {
                         //Numero
-                        certao = _finalresult3.Rows[i]["Numero"].ToString();
+                        number = _finalresult3.Rows[i]["Numero"].ToString();
 
                         // Numbers are left-padded with zeros to at least five characters, so "42"
                         // becomes "00042"; longer numbers are kept whole.
-                        for (; certao.Length < 5;)
+                        for (; number.Length < 5;)
                         {
-                            certao = "0" + certao;
+                            number = "0" + number;
                         }
 
-                        line = certao;
+                        line = number;
                         line += ";";
 
                         //Data
@@ -491,17 +490,17 @@ namespace time.track_portal.ImportExport
                         line += ";";
 
                         //Duracao
-                        txce02 = al_txce02s.Rows[i]["Duracao"].ToString();
+                        duration = gridTable.Rows[i]["Duracao"].ToString();
 
                         // Durations are padded to six characters, so ".5" becomes "0000.5" and
                         // "1.33" becomes "001.33"; a full line reads like "00042;ddMMyyyy
                         // date;code;0001.5".
-                        for (; txce02.Length < 6;)
+                        for (; duration.Length < 6;)
                         {
-                            txce02 = "0" + txce02;
+                            duration = "0" + duration;
                         }
 
-                        line += txce02.Replace(",", ".");
+                        line += duration.Replace(",", ".");
 
                         sw.WriteLine(line);
                         line = string.Empty;
@@ -520,11 +519,11 @@ namespace time.track_portal.ImportExport
 
                     ShowAlertBox(Resources.Localization.Resx.FileCreatedSuccess, "Success");
 
-                    al_txce02s?.Dispose();
+                    gridTable?.Dispose();
                 }
                 catch (Exception ex)
                 {
-                    Log.Error("BuildConfFile1", ex);
+                    Log.Error("BuildExportFile", ex);
                     ShowAlertBox(Resources.Localization.Resx.ErrorCreatingFile, "Error");
                 }
                 finally
@@ -534,7 +533,7 @@ namespace time.track_portal.ImportExport
             }
             catch (Exception ex)
             {
-                Log.Error("BuildConfFile1", ex);
+                Log.Error("BuildExportFile", ex);
                 ShowAlertBox(Resources.Localization.Resx.ErrorCreatingFile, "Error");
             }
         }

@@ -149,11 +149,11 @@ namespace time.track_portal.ImportExport
         {
             foreach (EmployeeReportDto p in SelectionTree.GetSelectedNodesReport())
             {
-                doSomething(p.IdEmployees.ToString());
+                AddEmployeeRows(p.IdEmployees.ToString());
             }
         }
 
-        private void doSomething(string idEmployee)
+        private void AddEmployeeRows(string idEmployee)
         {
             // The id comes from a Guid's own string form, so it parses back to the same value.
             Guid id = Guid.Parse(idEmployee);
@@ -189,7 +189,7 @@ namespace time.track_portal.ImportExport
                     {
                         List<WorkResumeAggregateDto> workResumeAggregateDtos = Database.GetWorkResumeAggregate(selectedEmployees, startDate, endDate, false, false, true, true, false, false, false);
 
-                        int extraHoursToAddMinutes = Core.GetMinExtraHoursToExport(employeeDto);
+                        int minExtraHoursToExport = Core.GetMinExtraHoursToExport(employeeDto);
                         foreach (ExtraHourDto extraHour in extraHoursListDto)
                         {
                             // An extra-hours entry is exported only if its type is in the
@@ -204,16 +204,16 @@ namespace time.track_portal.ImportExport
                             // The per-employee minimum from GetMinExtraHoursToExport is subtracted
                             // from each entry. An entry at or below the minimum is dropped. For
                             // example, a quantity of 2.5 with a minimum of 1 gives "1.50".
-                            if (extraHoursToAddMinutes > 0)
+                            if (minExtraHoursToExport > 0)
                             {
                                 try
                                 {
-                                    if (extraHoursToAddMinutes > extraHour.Quantity)
+                                    if (minExtraHoursToExport > extraHour.Quantity)
                                     {
                                         continue;
                                     }
 
-                                    decimal difference = extraHour.Quantity - extraHoursToAddMinutes;
+                                    decimal difference = extraHour.Quantity - minExtraHoursToExport;
                                     if (difference > 0)
                                     {
                                         quantity = string.Format("{0:0.00}", difference);
@@ -349,10 +349,10 @@ namespace time.track_portal.ImportExport
                 return;
             }
 
-            BuildConfFile1();
+            BuildExportFile();
         }
 
-        private void BuildConfFile1()
+        private void BuildExportFile()
         {
             try
             {
@@ -366,7 +366,7 @@ namespace time.track_portal.ImportExport
 
                 // The name has minute resolution, and File.CreateText overwrites an existing file.
                 // Two exports of the same type in the same minute therefore end up in one file.
-                string afterName = ("PHC" + "_" + DateTime.Now.ToString("yyyy_MM_dd_HH_mm") + ".txt");
+                string fileName = "PHC_" + DateTime.Now.ToString("yyyy_MM_dd_HH_mm") + ".txt";
                 // Case 0 (all) keeps the bare "PHC_..." name. Cases 1 and 2 add a localized
                 // prefix.
                 switch (Convert.ToInt32(ASPxRadioButtonList1.Value))
@@ -377,23 +377,23 @@ namespace time.track_portal.ImportExport
                         }
                     case 1:
                         {
-                            afterName = Resx.ExtraHrs.Replace(" ", "") + afterName;
+                            fileName = Resx.ExtraHrs.Replace(" ", "") + fileName;
                             break;
                         }
                     case 2:
                         {
-                            afterName = Resx.Absences + afterName;
+                            fileName = Resx.Absences + fileName;
                             break;
                         }
                 }
-                string newPath = Path.Combine(TimeTrackLogic.DownloadsPath, afterName);
+                string newPath = Path.Combine(TimeTrackLogic.DownloadsPath, fileName);
                 time.track.logic.Utils.EnsureDirectoryExists(newPath);
                 file = File.CreateText(newPath);
 
                 try
                 {
                     string linha;
-                    var dataTable = (System.Data.DataTable)ASPxGridView1.DataSource;
+                    var dataTable = (DataTable)ASPxGridView1.DataSource;
                     for (int i = 0; i < _finalresult2.Rows.Count; i++)
                     {
 
@@ -502,7 +502,7 @@ namespace time.track_portal.ImportExport
                 }
                 catch (Exception ex)
                 {
-                    Log4NetLog.Error("BuildConfFile1", ex);
+                    Log4NetLog.Error("BuildExportFile", ex);
                     ShowAlertBox(Resx.ErrorCreatingFile, "Error");
                 }
 
@@ -515,7 +515,7 @@ namespace time.track_portal.ImportExport
             }
             catch (Exception ex)
             {
-                Log4NetLog.Error("BuildConfFile1", ex);
+                Log4NetLog.Error("BuildExportFile", ex);
                 ShowAlertBox(Resx.ErrorCreatingFile, "Error");
             }
         }
