@@ -109,7 +109,7 @@ namespace time.track.logic
             using (var workbook = new XLWorkbook())
             {
                 // One worksheet per resolved sheet name; models sharing a sheet name share the worksheet.
-                var groupsByModel = new Dictionary<string, List<(Guid IdExportModel, IDictionary<string, string> Data)>>(StringComparer.OrdinalIgnoreCase);
+                var linesBySheet = new Dictionary<string, List<(Guid IdExportModel, IDictionary<string, string> Data)>>(StringComparer.OrdinalIgnoreCase);
                 foreach (var line in lines)
                 {
                     if (!cache.TryGetValue(line.IdExportModel, out var cached))
@@ -124,15 +124,15 @@ namespace time.track.logic
                     }
 
                     var sheetName = ResolveSheetNameForExcel(cached.model);
-                    if (!groupsByModel.TryGetValue(sheetName, out var list))
+                    if (!linesBySheet.TryGetValue(sheetName, out var list))
                     {
                         list = new List<(Guid IdExportModel, IDictionary<string, string> Data)>();
-                        groupsByModel[sheetName] = list;
+                        linesBySheet[sheetName] = list;
                     }
                     list.Add(line);
                 }
 
-                foreach (var kvp in groupsByModel)
+                foreach (var kvp in linesBySheet)
                 {
                     var sheetName = kvp.Key;
                     var items = kvp.Value;
@@ -189,8 +189,8 @@ namespace time.track.logic
                             // Each row takes the value from its own model's field at the column's
                             // FieldOrder. A model with no field at that order leaves the cell
                             // empty, even when the column header came from another model.
-                            var kv = cached.fields.FirstOrDefault(x => x.FieldOrder == col.FieldOrder);
-                            if (kv == null)
+                            var field = cached.fields.FirstOrDefault(x => x.FieldOrder == col.FieldOrder);
+                            if (field == null)
                             {
                                 row[i] = string.Empty;
                                 continue;
@@ -198,22 +198,22 @@ namespace time.track.logic
 
                             var raw = string.Empty;
                             var usedDefault = false;
-                            if (item.Data != null && !string.IsNullOrWhiteSpace(kv.FieldKey) &&
-                                item.Data.TryGetValue(kv.FieldKey, out var foundValue))
+                            if (item.Data != null && !string.IsNullOrWhiteSpace(field.FieldKey) &&
+                                item.Data.TryGetValue(field.FieldKey, out var foundValue))
                             {
                                 raw = foundValue ?? string.Empty;
                             }
 
-                            if (string.IsNullOrEmpty(raw) && !string.IsNullOrEmpty(kv.DefaultValue))
+                            if (string.IsNullOrEmpty(raw) && !string.IsNullOrEmpty(field.DefaultValue))
                             {
-                                raw = kv.DefaultValue;
+                                raw = field.DefaultValue;
                                 usedDefault = true;
                             }
 
-                            var formatted = ApplyFormatting(raw, kv, cached.model, usedDefault);
+                            var formatted = ApplyFormatting(raw, field, cached.model, usedDefault);
                             // Excel cells get the same formatting, quoting and padding as the text
                             // export.
-                            row[i] = ApplyFixedWidth(formatted, kv);
+                            row[i] = ApplyFixedWidth(formatted, field);
                         }
 
                         dataTable.Rows.Add(row);
@@ -664,13 +664,13 @@ namespace time.track.logic
             // Apostrophes are stripped after detection, so "HH'h'" applied to 8:00 gives "08h".
             var outFmt = normalizedFormat.Replace("'", string.Empty);
             var outHH = hh.ToString("00", CultureInfo.InvariantCulture);
-            var outmm = ts.Hours.ToString("00", CultureInfo.InvariantCulture);
+            var outhh = ts.Hours.ToString("00", CultureInfo.InvariantCulture);
             var outMM = mm.ToString("00", CultureInfo.InvariantCulture);
 
             // The total is rounded to the minute, so "ss" is always "00": "HH:mm:ss" gives "01:10:00".
             outFmt = outFmt
                 .Replace("HH", outHH)
-                .Replace("hh", outmm)
+                .Replace("hh", outhh)
                 .Replace("mm", outMM)
                 .Replace("ss", "00");
 
@@ -1077,7 +1077,7 @@ namespace time.track.logic
             {
                 if (!employeesById.TryGetValue(idEmployee, out var employeeDto)) continue;
 
-                var minLateHoursToOverwriteAbsences = _logic.Core.GetMinExtraHoursToExport(employeeDto.Employee);
+                var minExtraHoursToExport = _logic.Core.GetMinExtraHoursToExport(employeeDto.Employee);
 
                 var employeeNumber = (employeeDto.RhEmployeeNumber ?? string.Empty).Trim();
                 if (string.IsNullOrEmpty(employeeNumber))
@@ -1096,10 +1096,10 @@ namespace time.track.logic
                     // the rounded one. Example: minimum 0.5 and quantity 2.25 give 1.75 hours. A
                     // quantity below the minimum is dropped.
                     var calculatedQuantity = Math.Round(extra.Quantity, 2);
-                    if (minLateHoursToOverwriteAbsences > 0)
+                    if (minExtraHoursToExport > 0)
                     {
-                        if (minLateHoursToOverwriteAbsences > extra.Quantity) continue;
-                        calculatedQuantity -= minLateHoursToOverwriteAbsences;
+                        if (minExtraHoursToExport > extra.Quantity) continue;
+                        calculatedQuantity -= minExtraHoursToExport;
                     }
 
                     if (calculatedQuantity <= 0) continue;
