@@ -183,7 +183,7 @@ namespace time.track_portal.ImportExport
             // GetEndDay; the same bounds are used for every query below.
             DateTime finalstartdate = ASPxDateEdit1.Date.Date;
             DateTime finalenddate = ASPxDateEdit2.Date.GetEndDay();
-            bool inExtraHours = false;
+            bool allM = false;
 
             // ADITAMENTOS           
             try
@@ -191,10 +191,10 @@ namespace time.track_portal.ImportExport
                 // With "0" the flag makes both the overtime block and the absence block below run.
                 if (ASPxRadioButtonList1.Value.ToString().CompareTo("0") == 0)
                 {
-                    inExtraHours = true;
+                    allM = true;
                 }
 
-                if (ASPxRadioButtonList1.Value.ToString().CompareTo("1") == 0 || inExtraHours)
+                if (ASPxRadioButtonList1.Value.ToString().CompareTo("1") == 0 || allM)
                 {
                     List<ExtraHourDto> al_extrahour = Database.GetExtraHoursListDto(employee_idlist, finalstartdate,
                         finalenddate);
@@ -308,7 +308,7 @@ namespace time.track_portal.ImportExport
 
             try
             {
-                if (ASPxRadioButtonList1.Value.ToString().CompareTo("2") == 0 || inExtraHours)
+                if (ASPxRadioButtonList1.Value.ToString().CompareTo("2") == 0 || allM)
                 {
                     // Schedules are fetched with one extra day on each side of the range and used
                     // only to turn absences exported in days into fractions of a day.
